@@ -179,7 +179,7 @@ namespace CarryDeadFriends
             int sampleRate = 44100;
             float duration = 0.15f;
             // 44100 * 0.15 = 6615 samples, a 150 ms mono tone.
-            int numSamples = Mathf.CeilToInt(sampleRate * duration);
+            int numSamples = Mathf.RoundToInt(sampleRate * duration);
             float[] samples = new float[numSamples];
             float freq = 880f;
             for (int i = 0; i < numSamples; i++)
