@@ -73,7 +73,7 @@ namespace CarryDeadFriends.Example
 
         /// <summary>
         /// A player with a PhotonView, a body collider outside the grab mask and a small bone
-        /// hierarchy whose first torso-like bone is the spine.
+        /// hierarchy whose first torso-like bone is the spine, with the chest under it.
         /// </summary>
         static PlayerAvatar Player(string name, Vector3 position, int viewID, bool isLocal)
         {
@@ -86,7 +86,8 @@ namespace CarryDeadFriends.Example
             player.photonView.IsMine = isLocal;
             player.playerAvatarVisuals = Child(go.transform, "Visuals", Vector3.zero).AddComponent<PlayerAvatarVisuals>();
             var hips = Child(player.playerAvatarVisuals.transform, "Hips", new Vector3(0f, 1f, 0f));
-            Child(hips.transform, "Spine", new Vector3(0f, 0.3f, 0f));
+            var spine = Child(hips.transform, "Spine", new Vector3(0f, 0.3f, 0f));
+            Child(spine.transform, "Chest", new Vector3(0f, 0.3f, 0f));
             return player;
         }
 

@@ -57,13 +57,17 @@ namespace CarryDeadFriends.Tests
             Level.Press(KeyCode.E);
             Assert.Equal("Level", level.Head.transform.parent.name);
 
+            var rb = level.HeadPhys.rb;
+            rb.velocity = rb.angularVelocity = level.Head.transform.localScale = new Vector3(0f, -3f, 0f);
             Carry();
             var head = level.Head.transform;
             Assert.Equal("Spine", head.parent.name);
             Near(new Vector3(0f, 0.65f, -0.35f), head.localPosition);
             Assert.Equal(Quaternion.Euler(-90f, 0f, 0f).ToString(), head.localRotation.ToString());
-            Assert.True(level.HeadPhys.rb.isKinematic && level.HeadPhys.frozen);
-            Assert.False(level.HeadPhys.rb.useGravity);
+            Assert.Equal((Vector3.zero, Vector3.zero, Vector3.one), (rb.velocity, rb.angularVelocity, head.localScale));
+            Assert.True(rb.isKinematic && level.HeadPhys.frozen);
+            Assert.False(rb.useGravity);
+            Assert.Equal(RigidbodyInterpolation.None, rb.interpolation);
             Assert.False(level.Head.GetComponent<Collider>().enabled);
             Assert.False(level.Head.GetComponent<PhotonTransformView>().enabled);
             Assert.False(level.HeadPhys.grabbed || level.HeadPhys.grabbedLocal || level.HeadPhys.heldByLocalPlayer);
@@ -123,8 +127,10 @@ namespace CarryDeadFriends.Tests
             Level.Press(KeyCode.Z);
             var camera = level.LocalPlayer.localCamera.transform;
             Near(camera.position + camera.forward * 2f, level.Head.transform.position);
+            Assert.Equal(Quaternion.identity.ToString(), level.Head.transform.rotation.ToString());
+            Assert.False(level.Hud.gameObject.activeSelf);
             Assert.Equal("Level", level.Head.transform.parent.name);
-            Assert.True(level.HeadPhys.grabbedLocal && level.LocalPlayer.physGrabber.toggleGrab);
+            Assert.True(level.HeadPhys.grabbedLocal && level.LocalPlayer.physGrabber.toggleGrab && level.HeadPhys.grabForceZero);
             Assert.False(level.HeadPhys.rb.isKinematic);
             Assert.Equal(new[] { "SyncHeadPositionRPC MasterClient (0.00, 1.60, 2.00) (0.00, 0.00, 0.00, 1.00)", "CarryEndRPC Others" }, Sent());
 
@@ -139,7 +145,7 @@ namespace CarryDeadFriends.Tests
             Assert.True(ptv.enabled);
             Assert.True(Physics.GetIgnoreCollision(headCollider, body));
             Level.Frames(140);
-            Assert.False(Physics.GetIgnoreCollision(headCollider, body));
+            Assert.False(Physics.GetIgnoreCollision(headCollider, body) || level.HeadPhys.grabForceZero);
         }
 
         [Fact]
@@ -187,16 +193,20 @@ namespace CarryDeadFriends.Tests
             Assert.Equal("Spine", head.parent.name);
             Assert.Same(level.Friend.transform, head.root);
 
+            var rb = level.HeadPhys.rb;
+            rb.velocity = rb.angularVelocity = new Vector3(0f, -3f, 0f);
+            level.HeadPhys.frozenTimer = 1f;
             level.HeadView.ReceiveRPC("CarryEndRPC");
             Assert.Equal("Level", head.parent.name);
-            Assert.False(level.HeadPhys.rb.isKinematic || level.HeadPhys.frozen);
-            Assert.True(level.HeadPhys.rb.useGravity);
-            Assert.Equal(RigidbodyInterpolation.Interpolate, level.HeadPhys.rb.interpolation);
+            Assert.Equal((Vector3.zero, Vector3.zero, 0f), (rb.velocity, rb.angularVelocity, level.HeadPhys.frozenTimer));
+            Assert.False(rb.isKinematic || level.HeadPhys.frozen);
+            Assert.True(rb.useGravity);
+            Assert.Equal(RigidbodyInterpolation.Interpolate, rb.interpolation);
             Assert.True(level.Head.GetComponent<Collider>().enabled && level.Head.GetComponent<PhotonTransformView>().enabled);
 
-            level.HeadPhys.rb.isKinematic = true;
+            rb.isKinematic = true;
             level.HeadView.ReceiveRPC("CarryEndRPC");
-            Assert.True(level.HeadPhys.rb.isKinematic);
+            Assert.True(rb.isKinematic);
 
             var rotation = Quaternion.Euler(0f, 90f, 0f);
             level.HeadView.ReceiveRPC("SyncHeadPositionRPC", new Vector3(1f, 2f, 3f), rotation);
@@ -213,7 +223,9 @@ namespace CarryDeadFriends.Tests
             Assert.True(hud.gameObject.activeSelf);
             Assert.Equal(20f, hud.fontSize);
             Assert.Equal(TextAlignmentOptions.BottomRight, hud.alignment);
-            Assert.Equal(new Vector2(1f, 0f), hud.rectTransform.anchorMin);
+            Assert.Contains("Carrying Dead Friend", hud.text);
+            var rect = hud.rectTransform;
+            Assert.Equal((new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-30f, 1f)), (rect.anchorMin, rect.pivot, rect.anchoredPosition));
 
             level.WalkInto(level.ExtractionRoom);
             var sizes = Enumerable.Range(0, 40).Select(_ =>
