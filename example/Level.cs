@@ -131,15 +131,5 @@ namespace CarryDeadFriends.Example
             {
                 EngineLoop.RunFrame();
             }
-        }
-
-        /// <summary>
-        /// The key is down for one frame, and one more frame runs without it.
-        /// </summary>
-        public static void Press(KeyCode key)
-        {
-            EngineLoop.HoldKey(key);
-            Frames(2);
-        }
-    }
+        }    }
 }

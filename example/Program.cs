@@ -18,8 +18,8 @@ while ((line = Console.ReadLine()) != null)
     switch (words.FirstOrDefault())
     {
         case "grab": level.Grab(); break;
-        case "e": Level.Press(KeyCode.E); frames = 0; break;
-        case "z": Level.Press(KeyCode.Z); frames = 0; break;
+        case "e": EngineLoop.HoldKey(KeyCode.E); break;
+        case "z": EngineLoop.HoldKey(KeyCode.Z); break;
         case "enter": level.WalkInto(level.ExtractionRoom); break;
         case "leave": level.WalkInto(level.PlainRoom); break;
         case "wait" when words.Length == 2 && int.TryParse(words[1], out frames): break;

@@ -76,7 +76,7 @@ namespace UnityEngine
         /// <summary>
         /// Awake runs at once, as in Unity.
         /// </summary>
-        public Component AddComponent(Type type)
+        Component AddComponent(Type type)
         {
             var component = (Component)Activator.CreateInstance(type);
             component.gameObject = this;
@@ -351,7 +351,7 @@ namespace UnityEngine
         /// <summary>
         /// The inverse of a unit quaternion.
         /// </summary>
-        public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+        internal static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         public void Normalize()
         {

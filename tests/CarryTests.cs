@@ -28,7 +28,13 @@ namespace CarryDeadFriends.Tests
         void Carry()
         {
             level.Grab();
-            Level.Press(KeyCode.E);
+            Press(KeyCode.E);
+        }
+
+        static void Press(KeyCode key)
+        {
+            EngineLoop.HoldKey(key);
+            Level.Frames(1);
         }
 
         static string[] Sent() => PhotonView.Sent.Select(r => $"{r.method} {r.target} {string.Join(" ", r.args)}".Trim()).ToArray();
@@ -54,7 +60,7 @@ namespace CarryDeadFriends.Tests
         [Fact]
         public void EPutsTheGrabbedDeadHeadOnTheFirstTorsoBone()
         {
-            Level.Press(KeyCode.E);
+            Press(KeyCode.E);
             Assert.Equal("Level", level.Head.transform.parent.name);
 
             var rb = level.HeadPhys.rb;
@@ -76,7 +82,7 @@ namespace CarryDeadFriends.Tests
 
             // While a head is carried E does nothing, even when the game reports a grab again.
             level.Grab();
-            Level.Press(KeyCode.E);
+            Press(KeyCode.E);
             Assert.Single(PhotonView.Sent);
         }
 
@@ -99,7 +105,7 @@ namespace CarryDeadFriends.Tests
             Carry();
             level.DeadPlayer.isDisabled = true;
             level.LocalPlayer.isLocal = false;
-            Level.Press(KeyCode.E);
+            Press(KeyCode.E);
 
             Assert.Equal("Level", level.Head.transform.parent.name);
             Assert.Empty(PhotonView.Sent);
@@ -119,12 +125,12 @@ namespace CarryDeadFriends.Tests
         [Fact]
         public void ZDropsTheHeadInFrontOfTheCameraAndGrabsItAgain()
         {
-            Level.Press(KeyCode.Z);
+            Press(KeyCode.Z);
             Assert.Empty(PhotonView.Sent);
 
             Carry();
             PhotonView.Sent.Clear();
-            Level.Press(KeyCode.Z);
+            Press(KeyCode.Z);
             var camera = level.LocalPlayer.localCamera.transform;
             Near(camera.position + camera.forward * 2f, level.Head.transform.position);
             Assert.Equal(Quaternion.identity.ToString(), level.Head.transform.rotation.ToString());
@@ -141,7 +147,7 @@ namespace CarryDeadFriends.Tests
             var body = level.LocalPlayer.GetComponent<Collider>();
             Assert.False(ptv.enabled);
             Assert.True(Physics.GetIgnoreCollision(headCollider, body));
-            Level.Frames(10);
+            Level.Frames(11);
             Assert.True(ptv.enabled);
             Assert.True(Physics.GetIgnoreCollision(headCollider, body));
             Level.Frames(140);
@@ -159,8 +165,8 @@ namespace CarryDeadFriends.Tests
             foreach (var (wallDistance, dropDistance) in new[] { (1f, 0.85f), (0.5f, 0.6f) })
             {
                 wall.transform.position = new Vector3(0f, 1.6f, 10f + wallDistance);
-                Level.Press(KeyCode.E);
-                Level.Press(KeyCode.Z);
+                Press(KeyCode.E);
+                Press(KeyCode.Z);
                 Near(new Vector3(0f, 1.6f, dropDistance), level.Head.transform.position);
                 Assert.True(level.HeadPhys.grabbedLocal && level.Head.GetComponent<PhotonTransformView>().enabled);
             }
@@ -173,7 +179,7 @@ namespace CarryDeadFriends.Tests
             Carry();
             level.Head.gameObject.layer = 0;
             PhotonView.Sent.Clear();
-            Level.Press(KeyCode.Z);
+            Press(KeyCode.Z);
 
             Assert.Equal("Spine", level.Head.transform.parent.name);
             Assert.True(level.HeadPhys.rb.isKinematic);
@@ -228,13 +234,13 @@ namespace CarryDeadFriends.Tests
             Assert.Equal((new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-30f, 1f)), (rect.anchorMin, rect.pivot, rect.anchoredPosition));
 
             level.WalkInto(level.ExtractionRoom);
-            var sizes = Enumerable.Range(0, 40).Select(_ =>
+            var sizes = Enumerable.Range(0, 70).Select(_ =>
             {
                 Level.Frames(1);
                 return hud.fontSize;
             }).ToList();
             Assert.All(sizes, size => Assert.InRange(size, 20f, 24f));
-            Assert.True(sizes.Max() - sizes.Min() > 3f);
+            Assert.True(sizes.Max() - sizes.Min() > 3.5f);
             Assert.Single(AudioSource.Played);
 
             level.WalkInto(level.PlainRoom);
