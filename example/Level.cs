@@ -37,7 +37,7 @@ namespace CarryDeadFriends.Example
             }
 
             var level = new Level();
-            level.LocalPlayer = Player("Player Avatar", new Vector3(0f, 0f, 0f), 1, true);
+            level.LocalPlayer = Player("Player Avatar", Vector3.zero, 1, true);
             level.LocalPlayer.physGrabber = level.LocalPlayer.gameObject.AddComponent<PhysGrabber>();
             level.LocalPlayer.physGrabber.grabRange = 4f;
             level.LocalPlayer.physGrabber.mask = 1 << HeadLayer;
@@ -131,5 +131,6 @@ namespace CarryDeadFriends.Example
             {
                 EngineLoop.RunFrame();
             }
-        }    }
+        }
+    }
 }
