@@ -146,12 +146,13 @@ namespace CarryDeadFriends
 
         /// <summary>
         /// The transform view is switched off right after a drop so that stale network poses don't
-        /// snap the head back while the new position spreads to other clients.
+        /// snap the head back while the new position spreads to other clients. A head that is
+        /// carried again by then keeps it off.
         /// </summary>
         public System.Collections.IEnumerator ReenablePTVAfterDelay(PhotonTransformView ptv, float delay)
         {
             yield return new WaitForSeconds(delay);
-            if (ptv != null)
+            if (ptv != null && !isBeingCarried)
             {
                 ptv.enabled = true;
             }

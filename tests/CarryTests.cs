@@ -186,6 +186,10 @@ namespace CarryDeadFriends.Tests
             Assert.False(level.HeadPhys.grabbedLocal);
             Assert.Equal("CarryStartRPC Others 1", Sent().Last());
             Assert.True(level.Hud.gameObject.activeSelf);
+
+            // The 0.2 s wait for the transform view ends while the head is carried again.
+            Level.Frames(11);
+            Assert.False(level.Head.GetComponent<PhotonTransformView>().enabled);
         }
 
         [Fact]
