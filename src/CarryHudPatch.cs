@@ -45,7 +45,7 @@ namespace CarryDeadFriends
 
         [HarmonyPatch("Update")]
         [HarmonyPostfix]
-        private static void CustomPatch(ref TextMeshProUGUI ___Text)
+        private static void UpdatePostfix(ref TextMeshProUGUI ___Text)
         {
             // Make sure the HUD text exists.
             if (hudInstance == null)
