@@ -11,7 +11,7 @@ namespace CarryDeadFriends
     // | Add the body sync on FixedUpdate for each PlayerDeathHead |
     // ------------------------------------------------------
 
-    /// To add the BodySync on PhysGrabObject "FixedUpdate" objects with Player Death Head.
+    /// To add the CarrySync on PhysGrabObject "FixedUpdate" objects with Player Death Head.
     [HarmonyPatch(typeof(PhysGrabObject), "FixedUpdate")]
     public class PhysGrabObjectFixedUpdatePatch
     {
@@ -25,7 +25,7 @@ namespace CarryDeadFriends
             // Guard against null reference gameObject.
             if (__instance == null) return;
 
-            // Make sure we don't run the check when the bodysync component is already added.
+            // Make sure we don't run the check when the CarrySync component is already added.
             if (__instance.GetComponent<CarrySync>() != null) return;
 
             // Check that the object is a Death Head.
@@ -34,7 +34,7 @@ namespace CarryDeadFriends
             // step.
             if (head != null)
             {
-                // Add the player death head to bodysync to grab it.
+                // Add CarrySync to the player death head so it can be carried.
                 __instance.gameObject.AddComponent<CarrySync>();
             }
         }
