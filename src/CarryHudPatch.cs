@@ -12,10 +12,6 @@ using Photon.Pun;
 
 namespace CarryDeadFriends
 {
-    /// --------------------------------------------------------
-    /// | HUD: show "Carrying Dead Friend" when you have a head
-    /// --------------------------------------------------------
-
     /// Gets the game HUD text (GoalUI) to populate its content to draw our custom UI there.
     [HarmonyPatch(typeof(GoalUI))]
     public class CarryHudPatch

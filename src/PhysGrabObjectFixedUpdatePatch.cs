@@ -7,10 +7,6 @@ using Photon.Pun;
 
 namespace CarryDeadFriends
 {
-    // ------------------------------------------------------
-    // | Add the body sync on FixedUpdate for each PlayerDeathHead |
-    // ------------------------------------------------------
-
     /// To add the CarrySync on PhysGrabObject "FixedUpdate" objects with Player Death Head.
     [HarmonyPatch(typeof(PhysGrabObject), "FixedUpdate")]
     public class PhysGrabObjectFixedUpdatePatch

@@ -7,10 +7,6 @@ using Photon.Pun;
 
 namespace CarryDeadFriends
 {
-    // ------------------------------------------------------
-    // | Per-player: add carry controller to each PlayerAvatar |
-    // ------------------------------------------------------
-
     /// To add PlayerCarryController to each PlayerAvatar on system Start.
     [HarmonyPatch(typeof(PlayerAvatar))]
     public class PlayerAvatarPatch
