@@ -403,8 +403,6 @@ namespace CarryDeadFriends
 
         public static void RemoveCarryVisuals(CarrySync sync, PlayerDeathHead head, PhysGrabObject physObj)
         {
-            var view = head.GetComponent<PhotonView>();
-
             // Guard so the restore runs once. Without it, an unparented head would be reparented
             // to a stale originalParent.
             if (!sync.isBeingCarried) return;
@@ -683,8 +681,7 @@ namespace CarryDeadFriends
 
             // If the ray didn't hit the head, it goes back on the back and the carry is announced
             // again, so the head isn't left floating, kinematic, in the air.
-            Transform newBone = ApplyCarryVisuals(syncComp, localPlayer, CarriedHead, physObj);
-            TargetBone = newBone;
+            TargetBone = ApplyCarryVisuals(syncComp, localPlayer, CarriedHead, physObj);
 
             if (view != null)
             {
