@@ -12,7 +12,7 @@ namespace CarryDeadFriends
     [BepInPlugin("talvefen.carrydeadfriends", "Carry Dead Friends", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
-        public static BepInEx.Logging.ManualLogSource Log;
+        public static ManualLogSource Log;
 
         void Awake()
         {
@@ -392,7 +392,7 @@ namespace CarryDeadFriends
             PositionHeadOnBone(head.transform, bone);
 
             // Turned off so network pose updates don't override the bone parenting.
-            var ptv = head.GetComponent<Photon.Pun.PhotonTransformView>();
+            var ptv = head.GetComponent<PhotonTransformView>();
             if (ptv != null)
             {
                 ptv.enabled = false;
@@ -431,7 +431,7 @@ namespace CarryDeadFriends
                 col.enabled = true;
             }
 
-            var ptv = head.GetComponent<Photon.Pun.PhotonTransformView>();
+            var ptv = head.GetComponent<PhotonTransformView>();
             if (ptv != null)
             {
                 ptv.enabled = true;
@@ -615,7 +615,7 @@ namespace CarryDeadFriends
 
             if (view != null && !view.IsMine)
             {
-                var ptv = CarriedHead.GetComponent<Photon.Pun.PhotonTransformView>();
+                var ptv = CarriedHead.GetComponent<PhotonTransformView>();
                 if (ptv != null)
                 {
                     ptv.enabled = false;
