@@ -198,10 +198,10 @@ namespace CarryDeadFriends
             Transform parent = sourceText.transform.parent;
             if (parent == null) return;
 
-            GameObject canvasObj = new GameObject("CarryDeadFriends_HUD", typeof(RectTransform));
-            canvasObj.transform.SetParent(parent, false);
+            GameObject hudObj = new GameObject("CarryDeadFriends_HUD", typeof(RectTransform));
+            hudObj.transform.SetParent(parent, false);
 
-            TextMeshProUGUI textComponent = canvasObj.AddComponent<TextMeshProUGUI>();
+            TextMeshProUGUI textComponent = hudObj.AddComponent<TextMeshProUGUI>();
             textComponent.font = sourceText.font;
             textComponent.fontSharedMaterial = sourceText.fontSharedMaterial;
             textComponent.fontSize = HudFontSizeNormal;
@@ -225,7 +225,7 @@ namespace CarryDeadFriends
             rect.localScale = Vector3.one;
 
             // Starts hidden; the Update postfix shows it only while a head is carried.
-            canvasObj.SetActive(false);
+            hudObj.SetActive(false);
             hudInstance = textComponent;
         }
     }
